@@ -209,7 +209,7 @@ public sealed class Fmd
 public sealed class DataResult<T>
 {
     public Constants.ResultCode ResultCode { get; internal set; }
-    public T? Data { get; internal set; }
+    public T Data { get; internal set; } = default!;
 }
 
 public sealed class CompareResult
