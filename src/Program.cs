@@ -20,7 +20,7 @@ try
     {
         case "health":
         case "list":
-            WriteOutput(new { success = true, payload = ListReaders() }, outputFile);
+            WriteOutput(ListReaders(), outputFile);
             return 0;
         case "enroll":
             WriteOutput(Enroll(ReadCaptureCount(options, "captures", 4), ReadInt(options, "timeout", 15000)), outputFile);
