@@ -39,7 +39,7 @@ public sealed class ReaderCollection : IDisposable
         var finger = Environment.GetEnvironmentVariable("DPURUNET_FINGER");
         if (!string.IsNullOrEmpty(finger))
         {
-            collection._readers.Add(new Reader(finger!));
+            collection._readers.Add(new Reader(finger));
         }
         return collection;
     }
