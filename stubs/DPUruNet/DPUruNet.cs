@@ -11,7 +11,7 @@ namespace DPUruNet;
 
 public static class Constants
 {
-    public enum ResultCode { DP_SUCCESS, DP_FAILURE, DP_INVALID_PARAMETER, DP_INVALID_FID }
+    public enum ResultCode { DP_SUCCESS, DP_INVALID_PARAMETER, DP_INVALID_FID }
 
     public static class Formats
     {
@@ -77,7 +77,7 @@ public sealed class ReaderCapabilities
 
 public sealed class ReaderStatus
 {
-    public Constants.ReaderStatuses Status { get; internal set; } = Constants.ReaderStatuses.DP_STATUS_READY;
+    public Constants.ReaderStatuses Status { get; } = Constants.ReaderStatuses.DP_STATUS_READY;
 }
 
 public sealed class CaptureResult
@@ -109,11 +109,7 @@ public sealed class Reader : IDisposable
 
     public Constants.ResultCode GetStatus() => Constants.ResultCode.DP_SUCCESS;
 
-    public Constants.ResultCode Calibrate()
-    {
-        Status.Status = Constants.ReaderStatuses.DP_STATUS_READY;
-        return Constants.ResultCode.DP_SUCCESS;
-    }
+    public Constants.ResultCode Calibrate() => Constants.ResultCode.DP_SUCCESS;
 
     /// <summary>Waits the whole timeout when no finger is on the reader.</summary>
     public CaptureResult Capture(Constants.Formats.Fid format, Constants.CaptureProcessing processing, int timeout, int resolution)
