@@ -2,6 +2,7 @@
 // had here. It holds only the members that src/ calls. The environment variable DPURUNET_FINGER plays
 // the reader and the finger on it: unset or empty, no reader is connected; set, one reader is, and
 // each capture reads the PNG or BMP image it names. A missing image means no finger on the reader.
+// DPURUNET_NEEDS_CALIBRATION set makes the reader report that it needs calibration until Calibrate.
 // Templates are the mean grey of each cell of a fixed grid laid over the image.
 using System.Drawing;
 using System.Globalization;
@@ -77,7 +78,7 @@ public sealed class ReaderCapabilities
 
 public sealed class ReaderStatus
 {
-    public Constants.ReaderStatuses Status { get; } = Constants.ReaderStatuses.DP_STATUS_READY;
+    public Constants.ReaderStatuses Status { get; internal set; } = Constants.ReaderStatuses.DP_STATUS_READY;
 }
 
 public sealed class CaptureResult
@@ -91,6 +92,7 @@ public sealed class Reader : IDisposable
 {
     private readonly string _fingerFile;
     private int _captureGeneration;
+    private bool _needsCalibration = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DPURUNET_NEEDS_CALIBRATION"));
 
     internal Reader(string fingerFile)
     {
@@ -107,9 +109,18 @@ public sealed class Reader : IDisposable
 
     public Constants.ResultCode Open(Constants.CapturePriority priority) => Constants.ResultCode.DP_SUCCESS;
 
-    public Constants.ResultCode GetStatus() => Constants.ResultCode.DP_SUCCESS;
+    /// <summary>Refreshes Status.</summary>
+    public Constants.ResultCode GetStatus()
+    {
+        Status.Status = _needsCalibration ? Constants.ReaderStatuses.DP_STATUS_NEED_CALIBRATION : Constants.ReaderStatuses.DP_STATUS_READY;
+        return Constants.ResultCode.DP_SUCCESS;
+    }
 
-    public Constants.ResultCode Calibrate() => Constants.ResultCode.DP_SUCCESS;
+    public Constants.ResultCode Calibrate()
+    {
+        _needsCalibration = false;
+        return Constants.ResultCode.DP_SUCCESS;
+    }
 
     /// <summary>Waits the whole timeout when no finger is on the reader.</summary>
     public CaptureResult Capture(Constants.Formats.Fid format, Constants.CaptureProcessing processing, int timeout, int resolution)
