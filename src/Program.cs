@@ -544,6 +544,8 @@ static void EnsureReaderReady(Reader reader)
         {
             throw new InvalidOperationException($"Nao foi possivel calibrar o leitor: {calibrateResult}");
         }
+
+        reader.GetStatus();
     }
 
     // Busy gets one short pause and is then accepted; every status other than ready or busy

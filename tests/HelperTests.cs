@@ -43,6 +43,18 @@ public class HelperTests
         Assert.NotEmpty(template.GetProperty("data").GetString()!);
         var preview = Convert.FromBase64String(template.GetProperty("preview").GetString()!);
         Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(preview, 1, 3));
+
+        // The tests of this class run one at a time, so the started helper alone sees the variable.
+        Environment.SetEnvironmentVariable("DPURUNET_NEEDS_CALIBRATION", "1");
+        try
+        {
+            (code, _) = Run(Ridges, "capture");
+            Assert.Equal(0, code);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DPURUNET_NEEDS_CALIBRATION", null);
+        }
     }
 
     [Fact]
