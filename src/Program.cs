@@ -448,7 +448,7 @@ static CaptureResult CaptureWithPreview(Reader reader, int resolution, int timeo
     });
 
     // Created disarmed; OnCapture arms it once the form is shown, and on firing it cancels the
-    // capture and records a timeout unless another error was already set.
+    // capture and records a timeout unless a result or another error was already set.
     using var timer = new System.Threading.Timer(_ =>
     {
         try
@@ -459,7 +459,10 @@ static CaptureResult CaptureWithPreview(Reader reader, int resolution, int timeo
         {
         }
 
-        error ??= new TimeoutException();
+        if (captured == null)
+        {
+            error ??= new TimeoutException();
+        }
         CloseForm(form);
     }, null, Timeout.Infinite, Timeout.Infinite);
 
