@@ -88,8 +88,7 @@ static object Enroll(int captureCount, int timeoutMs)
     {
         // Each capture opens and closes the reader on its own thread, so the finger is lifted and
         // placed again between captures.
-        var capture = CaptureOnStaThread(timeoutMs);
-        captures.Add(capture.Fmd);
+        captures.Add(CaptureOnStaThread(timeoutMs).Fmd);
     }
 
     var result = Enrollment.CreateEnrollmentFmd(Constants.Formats.Fmd.ANSI, captures);
