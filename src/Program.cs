@@ -446,7 +446,7 @@ static CaptureResult CaptureWithPreview(Reader reader, int resolution, int timeo
         Font = new Font("Tahoma", 11F)
     });
 
-    // Created disarmed; OnCapture arms it once the form is shown, and on firing it cancels the
+    // Created disarmed; StartCapture arms it once the form is shown, and on firing it cancels the
     // capture and records a timeout unless a result or another error was already set.
     using var timer = new System.Threading.Timer(_ =>
     {
@@ -473,7 +473,7 @@ static CaptureResult CaptureWithPreview(Reader reader, int resolution, int timeo
 
     reader.On_Captured += OnCaptured;
 
-    void OnCapture()
+    void StartCapture()
     {
         timer.Change(waitMs, Timeout.Infinite);
         var result = reader.CaptureAsync(
@@ -492,7 +492,7 @@ static CaptureResult CaptureWithPreview(Reader reader, int resolution, int timeo
     {
         // Capture starts only after the form is visible, so the timer counts from when the prompt
         // appears.
-        form.Shown += (_, _) => OnCapture();
+        form.Shown += (_, _) => StartCapture();
         WinFormsApp.Run(form);
     }
     finally
